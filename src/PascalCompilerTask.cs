@@ -45,9 +45,6 @@ namespace PascalCompilerTask
 
             string assemblyName = Path.GetFileName(outputAssembly);
             string assemblyDirectory = Path.GetDirectoryName(Path.GetFullPath(outputAssembly));
-            // Spaces in the output folder are replaced with "%20" before being passed to -FE, so
-            // the folder the compiler receives is not the one given when the path contains spaces.
-            assemblyDirectory = assemblyDirectory.Replace(" ", "%20");
             compiler.StartInfo.Arguments += (" -FE\"" + assemblyDirectory + "\" -o" + assemblyName);
 
             compiler.StartInfo.RedirectStandardOutput = true;
@@ -60,9 +57,7 @@ namespace PascalCompilerTask
             string errorOut = compiler.StandardOutput.ReadToEnd();
             compiler.WaitForExit();
 
-            // Only "\r\n" is a line break here, so output ending lines with a bare "\n" stays a
-            // single entry and its messages are not matched.
-            string[] outputLines = errorOut.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] outputLines = errorOut.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             bool hasErrors = CheckLines(outputLines);
 
             StreamWriter outputFile = new StreamWriter("C:\\temp\\temp.txt");
@@ -109,14 +104,13 @@ namespace PascalCompilerTask
 
         private int GetLine(string s)
         {
-            return int.Parse(s.Split('(')[1].Split(',')[0]);
+            return int.Parse(s.Split('(')[1].Split(',', ')')[0]);
         }
 
         private int GetColumn(string s)
         {
-            // This takes the text after the first comma in the whole line, so a comma in the file
-            // name makes int.Parse throw.
-            return int.Parse(s.Split(',')[1].Split(')')[0]);
+            string[] position = s.Split('(')[1].Split(')')[0].Split(',');
+            return position.Length > 1 ? int.Parse(position[1]) : 0;
         }
 
         private string GetErrorMessage(string s, string errorOrFatal)

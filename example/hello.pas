@@ -1,0 +1,7 @@
+program hello;
+
+uses greeting;
+
+begin
+    writeln(Greet('MSBuild'));
+end.
