@@ -40,12 +40,12 @@ namespace PascalCompilerTask
 
             foreach (string sourceFile in sourceFiles)
             {
-                compiler.StartInfo.Arguments += (" " + sourceFile);
+                compiler.StartInfo.Arguments += (" \"" + sourceFile + "\"");
             }
 
             string assemblyName = Path.GetFileName(outputAssembly);
             string assemblyDirectory = Path.GetDirectoryName(Path.GetFullPath(outputAssembly));
-            compiler.StartInfo.Arguments += (" -FE\"" + assemblyDirectory + "\" -o" + assemblyName);
+            compiler.StartInfo.Arguments += (" -FE\"" + assemblyDirectory + "\" -o\"" + assemblyName + "\"");
 
             compiler.StartInfo.RedirectStandardOutput = true;
             compiler.StartInfo.CreateNoWindow = true;
@@ -60,10 +60,12 @@ namespace PascalCompilerTask
             string[] outputLines = errorOut.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             bool hasErrors = CheckLines(outputLines);
 
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath("C:\\temp\\temp.txt")));
             StreamWriter outputFile = new StreamWriter("C:\\temp\\temp.txt");
             outputFile.WriteLine(compiler.StartInfo.FileName);
             outputFile.WriteLine(compiler.StartInfo.Arguments);
             outputFile.Close();
+            compiler.Dispose();
 
             return !hasErrors;
         }

@@ -24,7 +24,7 @@ namespace PascalCompilerTask.Tests
             public bool BuildProjectFile(string projectFileName, string[] targetNames, IDictionary globalProperties, IDictionary targetOutputs) { return false; }
         }
 
-        private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "pascal " + Guid.NewGuid().ToString("N"));
         private readonly BuildEngine engine = new BuildEngine();
 
         private bool Compile(string outputAssembly, params string[] sources)
@@ -46,11 +46,11 @@ namespace PascalCompilerTask.Tests
         }
 
         [Fact]
-        public void CompilesSourcesIntoOutputFolderWithSpace()
+        public void CompilesSourcesIntoOutputFolderWithSpaces()
         {
             string unit = Source("greeting.pas", "unit greeting;\ninterface\nfunction Greet: string;\nimplementation\nfunction Greet: string;\nbegin\n  Greet := 'hi';\nend;\nend.\n");
             string program = Source("hello.pas", "program hello;\nuses greeting;\nbegin\n  writeln(Greet);\nend.\n");
-            string output = Path.Combine(folder, "out dir", "hello");
+            string output = Path.Combine(folder, "out dir", "hello world");
 
             Assert.True(Compile(output, unit, program));
             Assert.Empty(engine.Errors);
